@@ -25,7 +25,9 @@ namespace AppServer
         TcpListener listener;
         readonly List<TcpClient> conexiones = new List<TcpClient>();
 
-        /// <summary>Data shared by all sessions.</summary>
+        /// <summary>Data shared by all sessions: the providers' data by name plays the database.</summary>
+        public readonly Dictionary<string, Proveedor> Proveedores = new Dictionary<string, Proveedor>();
+        public readonly Dictionary<string, int> Salidas = new Dictionary<string, int>();
         public int Sesiones;
 
         /// <summary>Port to listen on; 0 takes a free one, which Iniciar then keeps.</summary>
