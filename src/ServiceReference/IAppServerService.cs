@@ -18,6 +18,7 @@ namespace ComServiceBridge.ServiceReference {
         object AS_DataRequest(string ProviderName, object[] Data);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmObratoWCF/AS_GetProviderNames", ReplyAction="http://kactus/IKNmObratoWCF/AS_GetProviderNamesResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
         object AS_GetProviderNames();
         
         [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmObratoWCF/AS_GetParams", ReplyAction="http://kactus/IKNmObratoWCF/AS_GetParamsResponse")]
