@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using AppServer;
 using Xunit;
 
@@ -28,6 +29,13 @@ namespace ComServiceBridge.Tests
         void Entrar()
         {
             Assert.Equal(0, bridge.ProgramLogin(new object[] { "admin", "clave" }, out object salida, out string error));
+        }
+
+        /// <summary>Drops every session, as a restart of the application server does.</summary>
+        void Reiniciar()
+        {
+            servidor.Detener();
+            servidor.Iniciar();
         }
 
         [Fact]
@@ -112,6 +120,87 @@ namespace ComServiceBridge.Tests
 
             Assert.Equal(1, bridge.EjecutarSQL(new object[] { "" }, out salida, out error));
             Assert.False(string.IsNullOrEmpty(error));
+        }
+
+        [Fact]
+        public void ServerFaultsReachTheClientWithTheServersText()
+        {
+            object parametros = null, owner = null;
+            Assert.Equal("Sesión no iniciada", Assert.Throws<COMException>(() => bridge.GenerarRMT(new object[0])).Message);
+            Entrar();
+            Assert.Equal("Proveedor desconocido: Nadie", Assert.Throws<COMException>(() => bridge.AS_GetRecords("Nadie", -1, out int registros, 0, "", ref parametros, ref owner)).Message);
+            Assert.Equal("Código de programa vacío", Assert.Throws<COMException>(() => bridge.ActualizarSalidas("")).Message);
+        }
+
+        [Fact]
+        public void DroppedSessionReconnectsLogsInAndRetries()
+        {
+            Entrar();
+            object parametros = null, owner = null;
+            bridge.AS_ApplyUpdates("Clientes", new object[] { "a" }, 0, out int errores, ref owner);
+            Reiniciar();
+            Assert.Equal(new object[] { "a" }, bridge.AS_GetRecords("Clientes", -1, out int registros, 0, "", ref parametros, ref owner));
+            Reiniciar();
+            Assert.Equal(DBNull.Value, bridge.AS_ApplyUpdates("Clientes", "b", 0, out errores, ref owner));
+            Reiniciar();
+            Assert.Equal(0, bridge.EjecutarSQL(new object[] { "SELECT 1" }, out object salida, out string error));
+            Assert.Equal(new object[] { "a", "b" }, bridge.AS_GetRecords("Clientes", -1, out registros, 0, "", ref parametros, ref owner));
+        }
+
+        [Fact]
+        public void DroppedSessionIsReportedWhereTheCodeHasNoReconnect()
+        {
+            Entrar();
+            object parametros = null, owner = null;
+            Reiniciar();
+            COMException e = Assert.Throws<COMException>(() => bridge.AS_Execute("Clientes", "DELETE", ref parametros, ref owner));
+            Assert.DoesNotContain("El tiempo de inactividad", e.Message);
+            Assert.Matches("^System.ServiceModel.Communication.*El tiempo de inactividad", Assert.Throws<COMException>(() => bridge.Generic(new object[0], out object salida)).Message);
+            Assert.Matches("^System.ServiceModel.Communication.*  El tiempo de inactividad", Assert.Throws<COMException>(() => bridge.BuscarFechaServidor()).Message);
+        }
+
+        [Fact]
+        public void RefusedReplayedLoginRaisesTheServersText()
+        {
+            Entrar();
+            bridge.ProgramLogin(new object[] { "admin", "" }, out object salida, out string error);
+            Reiniciar();
+            Assert.Equal("Usuario o clave no válidos", Assert.Throws<COMException>(() => bridge.EjecutarSQL(new object[] { "SELECT 1" }, out salida, out error)).Message);
+        }
+
+        [Fact]
+        public void PayloadsAreConvertedBeforeTheCall()
+        {
+            Entrar();
+            object parametros = DBNull.Value, owner = null;
+            bridge.AS_ApplyUpdates("Clientes", "a", 0, out int errores, ref owner);
+            bridge.AS_GetRecords("Clientes", -1, out int registros, 0, null, ref parametros, ref owner);
+            Assert.Equal(new object[] { "" }, bridge.AS_GetParams("Clientes", ref owner));
+            parametros = 5;
+            bridge.AS_GetRecords("Clientes", -1, out registros, 0, null, ref parametros, ref owner);
+            Assert.Equal(new object[] { 5 }, bridge.AS_GetParams("Clientes", ref owner));
+            Assert.Equal(new object[] { "" }, bridge.AS_DataRequest("Clientes", DBNull.Value));
+            bridge.Generic(DBNull.Value, out object salida);
+            Assert.Equal(new object[] { "" }, salida);
+
+            Assert.Throws<COMException>(() => bridge.ProgramLogin("admin", out salida, out string error));
+            Assert.Throws<COMException>(() => bridge.EjecutarSQL("SELECT 1", out salida, out string error));
+        }
+
+        [Fact]
+        public void DisposeClosesTheChannelAndAbortsAFaultedOne()
+        {
+            Entrar();
+            bridge.Dispose();
+            Assert.Throws<COMException>(() => bridge.GenerarRMT(new object[0]));
+
+            bridge.Set_Appserver("localhost:" + servidor.Puerto, "KNmObrato");
+            Entrar();
+            Reiniciar();
+            // The first call after the drop leaves the channel open; the second one faults it.
+            Assert.Throws<COMException>(() => bridge.GenerarRMT(new object[0]));
+            Assert.Throws<COMException>(() => bridge.GenerarRMT(new object[0]));
+            bridge.Dispose();
         }
     }
 }
