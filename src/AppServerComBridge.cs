@@ -65,8 +65,9 @@ namespace ComServiceBridge
 
         /// <summary>
         /// Faults, meaning errors reported by the service itself, go straight to COM. Communication
-        /// failures and timeouts reconnect and retry once. An exception from the retry is not
-        /// caught here and reaches the caller unchanged.
+        /// failures reconnect and retry once. An exception from the retry is not caught here and
+        /// reaches the caller unchanged. A timeout is not retried, because the server may already
+        /// have applied the delta; it is reported with the inactivity text.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors,
                             out int ErrorCount, ref object OwnerData)
@@ -88,11 +89,9 @@ namespace ComServiceBridge
                 object resp = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 return resp == null ? (object)DBNull.Value : resp;
             }
-            catch (TimeoutException)
+            catch (TimeoutException e)
             {
-                InicializaServer();
-                object resp = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return resp == null ? (object)DBNull.Value : resp;
+                throw new COMException(e.GetType().FullName + (string)Message);
             }
             catch (Exception e)
             {
@@ -493,8 +492,10 @@ namespace ComServiceBridge
         }
 
         /// <summary>
-        /// Communication failures and timeouts reconnect, log in again and retry once. A cast
-        /// failure of pDataIN is raised as a COMException before any call is made.
+        /// Communication failures reconnect, log in again and retry once. A timeout is not retried,
+        /// because the server may already have run the statement; it is reported with the
+        /// inactivity text. A cast failure of pDataIN is raised as a COMException before any call
+        /// is made.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out String pStError)
         {
@@ -519,14 +520,9 @@ namespace ComServiceBridge
                 pDataOUT = pDataOUT2;
                 return retorno;
             }
-            catch(TimeoutException)
+            catch(TimeoutException e)
             {
-                InicializaServer();
-                object[] pDataIN2 = (object[])pDataIN;
-                object[] pDataOUT2;
-                int retorno = com.EjecutarSQL(pDataIN2, out pDataOUT2, out pStError);
-                pDataOUT = pDataOUT2;
-                return retorno;
+                throw new COMException(e.GetType().FullName + (string)"  " + Message);
             }
             catch (Exception e)
             {

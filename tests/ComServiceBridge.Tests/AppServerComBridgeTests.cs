@@ -1,5 +1,7 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using AppServer;
 using Xunit;
 
@@ -36,6 +38,13 @@ namespace ComServiceBridge.Tests
         {
             servidor.Detener();
             servidor.Iniciar();
+        }
+
+        /// <summary>Makes the bridge's channel give up on a call after a second instead of a minute.</summary>
+        void AcortarEspera()
+        {
+            object canal = typeof(AppServerComBridge).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bridge);
+            ((IContextChannel)canal).OperationTimeout = TimeSpan.FromSeconds(1);
         }
 
         [Fact]
@@ -157,6 +166,21 @@ namespace ComServiceBridge.Tests
             Assert.DoesNotContain("El tiempo de inactividad", e.Message);
             Assert.Matches("^System.ServiceModel.Communication.*El tiempo de inactividad", Assert.Throws<COMException>(() => bridge.Generic(new object[0], out object salida)).Message);
             Assert.Matches("^System.ServiceModel.Communication.*  El tiempo de inactividad", Assert.Throws<COMException>(() => bridge.BuscarFechaServidor()).Message);
+        }
+
+        [Fact]
+        public void TimedOutUpdatesAndStatementsAreNotSentAgain()
+        {
+            Entrar();
+            object parametros = null, owner = null;
+            AcortarEspera();
+            // While the test holds the server's lock, the server has the call but cannot answer it.
+            lock (servidor)
+                Assert.Matches("^System.TimeoutException.*El tiempo de inactividad", Assert.Throws<COMException>(() => bridge.AS_ApplyUpdates("Clientes", "a", 0, out int errores, ref owner)).Message);
+            Assert.Equal(new object[] { "a" }, bridge.AS_GetRecords("Clientes", -1, out int registros, 0, "", ref parametros, ref owner));
+            AcortarEspera();
+            lock (servidor)
+                Assert.Matches("^System.TimeoutException  El tiempo de inactividad", Assert.Throws<COMException>(() => bridge.EjecutarSQL(new object[] { "SELECT 1" }, out object salida, out string error)).Message);
         }
 
         [Fact]
