@@ -17,8 +17,8 @@ namespace ComServiceBridge
         /// </summary>
         private readonly string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
         /// <summary>
-        /// Channel proxy for the session-mode service. It is replaced on every Set_Appserver call,
-        /// so a reconnect discards the previous session.
+        /// Channel proxy for the session-mode service. It is aborted and replaced on every
+        /// Set_Appserver call, so a reconnect discards the previous session.
         /// </summary>
         private ComServiceBridge.ServiceReference.IAppServerService com;
         /// <summary>
@@ -58,6 +58,8 @@ namespace ComServiceBridge
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<ServiceReference.IAppServerService>(valueA, valueB).Channel;
         }
 
