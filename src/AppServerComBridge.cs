@@ -79,7 +79,7 @@ namespace ComServiceBridge
                 object resp = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 // A null result is sent back as DBNull so the COM client receives an empty
                 // variant.
-                return resp == null ? (object)DBNull.Value : resp;
+                return resp == null ? DBNull.Value : resp;
             }
             catch (FaultException e)
             {
@@ -89,15 +89,15 @@ namespace ComServiceBridge
             {
                 InicializaServer();
                 object resp = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return resp == null ? (object)DBNull.Value : resp;
+                return resp == null ? DBNull.Value : resp;
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + (string)Message);
+                throw new COMException(e.GetType().FullName + Message);
             }
             catch (Exception e)
             {
-                throw new COMException(e.GetType().FullName + (string)e.Message);
+                throw new COMException(e.GetType().FullName + e.Message);
             }
         }
 
@@ -146,7 +146,7 @@ namespace ComServiceBridge
             }
             catch (Exception e)
             {
-                throw new COMException(e.GetType().FullName + (string)e.Message);
+                throw new COMException(e.GetType().FullName + e.Message);
             }
         }
 
@@ -173,11 +173,11 @@ namespace ComServiceBridge
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + (string)Message);
+                throw new COMException(e.GetType().FullName + Message);
             }
             catch (Exception e)
             {
-                throw new COMException(e.GetType().FullName + (string)e.Message);
+                throw new COMException(e.GetType().FullName + e.Message);
             }
         }
 
@@ -198,11 +198,11 @@ namespace ComServiceBridge
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + (string)Message);
+                throw new COMException(e.GetType().FullName + Message);
             }
             catch (Exception e)
             {
-                throw new COMException(e.GetType().FullName + (string)e.Message);
+                throw new COMException(e.GetType().FullName + e.Message);
             }
         }
 
@@ -223,11 +223,11 @@ namespace ComServiceBridge
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + (string)Message);
+                throw new COMException(e.GetType().FullName + Message);
             }
             catch (Exception e)
             {
-                throw new COMException(e.GetType().FullName + (string)e.Message);
+                throw new COMException(e.GetType().FullName + e.Message);
             }
         }
 
@@ -248,11 +248,11 @@ namespace ComServiceBridge
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + (string)Message);
+                throw new COMException(e.GetType().FullName + Message);
             }
             catch (Exception e)
             {
-                throw new COMException(e.GetType().FullName + (string)e.Message);
+                throw new COMException(e.GetType().FullName + e.Message);
             }
         }
 
@@ -276,11 +276,11 @@ namespace ComServiceBridge
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + (string)Message);
+                throw new COMException(e.GetType().FullName + Message);
             }
             catch (Exception e)
             {
-                throw new COMException(e.GetType().FullName + (string)e.Message);
+                throw new COMException(e.GetType().FullName + e.Message);
             }
         }
         #endregion "Client Dataset Support"
@@ -349,15 +349,15 @@ namespace ComServiceBridge
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + (string)Message);
+                throw new COMException(e.GetType().FullName + Message);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + (string)Message);
+                throw new COMException(e.GetType().FullName + Message);
             }
             catch (Exception e)
             {
-                throw new COMException(e.GetType().FullName + (string)e.Message);
+                throw new COMException(e.GetType().FullName + e.Message);
             }
         }
 
@@ -378,15 +378,15 @@ namespace ComServiceBridge
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + (string)"  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + Message);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + (string)"  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + Message);
             }
             catch (Exception e)
             {
-                throw new COMException(e.GetType().FullName + (string)"  " + e.Message);
+                throw new COMException(e.GetType().FullName + "  " + e.Message);
             }
         }
 
@@ -402,15 +402,15 @@ namespace ComServiceBridge
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + (string)"  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + Message);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + (string)"  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + Message);
             }
             catch (Exception e)
             {
-                throw new COMException(e.GetType().FullName + (string)"  " + e.Message);
+                throw new COMException(e.GetType().FullName + "  " + e.Message);
             }
         }
 
@@ -430,15 +430,15 @@ namespace ComServiceBridge
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + (string)"  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + Message);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + (string)"  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + Message);
             }
             catch (Exception e)
             {
-                throw new COMException(e.GetType().FullName + (string)"  " + e.Message);
+                throw new COMException(e.GetType().FullName + "  " + e.Message);
             }
         }
 
@@ -456,15 +456,15 @@ namespace ComServiceBridge
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + (string)"  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + Message);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + (string)"  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + Message);
             }
             catch (Exception e)
             {
-                throw new COMException(e.GetType().FullName + (string)"  " + e.Message);
+                throw new COMException(e.GetType().FullName + "  " + e.Message);
             }
         }
 
@@ -481,15 +481,15 @@ namespace ComServiceBridge
             }
             catch (CommunicationException e)
             {
-                throw new COMException(e.GetType().FullName + (string)"  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + Message);
             }
             catch (TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + (string)"  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + Message);
             }
             catch (Exception e)
             {
-                throw new COMException(e.GetType().FullName + (string)"  " + e.Message);
+                throw new COMException(e.GetType().FullName + "  " + e.Message);
             }
         }
 
@@ -524,11 +524,11 @@ namespace ComServiceBridge
             }
             catch(TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + (string)"  " + Message);
+                throw new COMException(e.GetType().FullName + "  " + Message);
             }
             catch (Exception e)
             {
-                throw new COMException(e.GetType().FullName + (string)"  " + e.Message);
+                throw new COMException(e.GetType().FullName + "  " + e.Message);
             }
         }
         #endregion "Funciones Propias"
@@ -546,7 +546,7 @@ namespace ComServiceBridge
             if (channel.State == CommunicationState.Faulted)
                 channel.Abort();
             else
-                ((ICommunicationObject)channel).Close();
+                channel.Close();
         }
     }
 }
