@@ -156,11 +156,11 @@ namespace ComServiceBridge
         /// </summary>
         public object AS_DataRequest(string ProviderName, object Data)
         {
-            object[] hulk2;
-            hulk2 = Data is DBNull ? new object[] { "" } : (object[])Data;
+            object[] Data2;
+            Data2 = Data is DBNull ? new object[] { "" } : (object[])Data;
             try
             {
-                return com.AS_DataRequest(ProviderName, hulk2);
+                return com.AS_DataRequest(ProviderName, Data2);
             }
             catch (FaultException e)
             {
@@ -169,7 +169,7 @@ namespace ComServiceBridge
             catch (CommunicationException)
             {
                 InicializaServer();
-                return com.AS_DataRequest(ProviderName, hulk2);
+                return com.AS_DataRequest(ProviderName, Data2);
             }
             catch (TimeoutException e)
             {
@@ -334,12 +334,12 @@ namespace ComServiceBridge
         /// </summary>
         public int Generic(object pDataIN, out object pDataOUT)
         {
-            object[] hulk;
-            hulk = (pDataIN is DBNull) ? new object[] { "" } : (object[])pDataIN;
+            object[] pDataIN2;
+            pDataIN2 = (pDataIN is DBNull) ? new object[] { "" } : (object[])pDataIN;
             try
             {
                 object[] pDataOUT2;
-                int retorno = com.Generic(hulk, out pDataOUT2);
+                int retorno = com.Generic(pDataIN2, out pDataOUT2);
                 pDataOUT = pDataOUT2;
                 return retorno;
             }
