@@ -447,8 +447,7 @@ namespace ComServiceBridge
             try
             {
                 object[] pDataIN2 = (object[])pDataIN;
-                int retorno = com.GenerarRMT(pDataIN2);
-                return retorno;
+                return com.GenerarRMT(pDataIN2);
             }
             catch (FaultException e)
             {
